@@ -1,0 +1,4 @@
+namespace AlbeZa.Core;
+
+/// <summary>Les périodes du bilan.</summary>
+public enum ReportPeriod { Day, Week, Month, Year }
