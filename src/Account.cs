@@ -610,7 +610,7 @@ public sealed class Account
                     case "trop_de_macs":
                         storage.ClearCache();
                         Set(new AccountState.Blocked(
-                            AccountBlock.DevicesFull, fail.A.max_macs ?? 1));
+                            AccountBlock.TooManyDevices, fail.A.max_macs ?? 1));
                         break;
                     case "beta_terminee":
                         storage.ClearCache();

@@ -86,7 +86,7 @@ public abstract record AccountState
 
     /// <summary>Non connecté. <paramref name="Notice"/> explique pourquoi une
     /// reconnexion a été exigée.</summary>
-    public sealed record SignedOut(AccountNotice? Notice) : AccountState;
+    public sealed record SignedOut(AccountNotice? Notice = null) : AccountState;
 
     /// <summary>
     /// FirstName is non-null here, unlike in StoredSession, so a missing first name must be

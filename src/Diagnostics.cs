@@ -92,8 +92,8 @@ public static class Diagnostics {
         // Duration assumes 16000 samples per second; for example 24000 samples print as 1.50 s.
         o.WriteLine($"AUDIO : {audio.Length / 16000.0:0.00} s · niveau max {Wav.PeakLevel(audio):0.00}");
         var sw = Stopwatch.StartNew();
-        // Revision is turned off so the test measures only transcription and cleanup.
-        DictationResult r = await pipeline.Run(audio, kind, target, revise: false);
+        // The pipeline runs transcription then cleanup, so the test measures both.
+        DictationResult r = await pipeline.Run(audio, kind, target);
         // Cancelled is reported as too-short audio, matching Hotkeys.MinSeconds.
         if (r.Cancelled) { o.WriteLine("ANNULÉE : audio trop court (moins de 0,35 s)"); return false; }
         if (r.Error != null) { o.WriteLine("ÉCHEC : " + r.Error); return false; }

@@ -189,7 +189,7 @@ public static class MeetingProcessor
             // The merge always follows at least two part requests, so it always pauses first.
             await pause(Minute);
             try { return await ask(MergePrompt, merged); }
-            catch (RelayException e) when ((e.Failure == RelayFailure.Busy || e.Failure == RelayFailure.Unavailable) && retries < 3) { retries++; }
+            catch (RelayException e) when ((e.Failure == RelayFailure.Busy || e.Failure == RelayFailure.Service) && retries < 3) { retries++; }
         }
     }
 

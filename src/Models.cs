@@ -17,21 +17,6 @@ public interface IDeviceInfo
     string AppVersion { get; }
 }
 
-/// <summary>Comment écrire la session et le cache dans ce système.</summary>
-public interface IAccountStorage
-{
-    /// <summary>
-    /// Each platform decides where the session and licence cache are stored; shared code only goes
-    /// through these calls.
-    /// </summary>
-    StoredSession LoadSession();
-    void SaveSession(StoredSession s);
-    void DeleteSession();
-    LicenceCacheEntry LoadCache();
-    void SaveCache(LicenceCacheEntry e);
-    void ClearCache();
-}
-
 /// <summary>Une plage du micro, déjà à 16 kHz.</summary>
 public interface IPcmSource
 {

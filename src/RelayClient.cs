@@ -130,7 +130,7 @@ public sealed class RelayClient
         string modele, bool? json, string? effort);
 
     public HttpRequestMessage TextRequest(string tok, string system, string text, string model,
-        bool json, string? effort)
+        bool json = false, string? effort = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, Endpoint);
         request.Headers.Add("apikey", "<supabase-publishable-key>");
