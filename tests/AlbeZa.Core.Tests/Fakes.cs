@@ -7,17 +7,22 @@ namespace AlbeZa.Core.Tests;
 sealed class FakeHttp(Func<string, string, (int Status, string Body)?> answer) : HttpMessageHandler
 {
     public readonly List<(string Method, string Path, string? Token, string Body)> Seen = [];
+    /// <summary>While set, answers wait for it.</summary>
+    public Task? Hold;
 
     protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage r, CancellationToken ct)
     {
         var body = r.Content is null ? "" : await r.Content.ReadAsStringAsync(ct);
         var path = r.RequestUri!.PathAndQuery.TrimStart('/');
         lock (Seen) Seen.Add((r.Method.Method, path, r.Headers.Authorization?.Parameter, body));
+        if (Hold is { } hold) await hold;
         var (status, reply) = answer(path, body) ?? throw new HttpRequestException("injoignable");
         return new HttpResponseMessage((HttpStatusCode)status) { Content = new StringContent(reply) };
     }
 
     public HttpClient Client() => new(this);
+
+    public int Count(string path) { lock (Seen) return Seen.Count(s => s.Path.StartsWith(path)); }
 }
 
 static class Fx
@@ -44,4 +49,11 @@ static class Fx
 
     public static Transcriber Transcriber(FakeHttp http, Prefs? prefs = null) =>
         new(Relay(http), () => prefs ?? new Prefs());
+
+    /// <summary>Waits, two seconds at most, for what a fire-and-forget call does.</summary>
+    public static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++) await Task.Delay(20);
+        Assert.True(done());
+    }
 }
