@@ -134,10 +134,10 @@ public static class MeetingProcessor
         + "Relève seulement ce qui compte dans cette partie, en français, sans rien inventer. Les autres parties seront résumées à part.\n"
         + "La transcription peut contenir des erreurs de reconnaissance : corrige-les seulement si le contexte est évident.\n"
         + "Réponds uniquement en JSON, court :\n"
-        + "{{\"titre\": \"sujet de cette partie (6 mots max)\",\n"
+        + "{\"titre\": \"sujet de cette partie (6 mots max)\",\n"
         + " \"resume\": [\"2 à 4 phrases courtes\"],\n"
         + " \"decisions\": [\"décisions prises dans cette partie, vide si aucune\"],\n"
-        + " \"actions\": [{{\"qui\": \"Toi, ou le prénom du participant s'il est cité, sinon Participants\", \"quoi\": \"action concrète, avec l'échéance si elle est dite\"}}]}}";
+        + " \"actions\": [{\"qui\": \"Toi, ou le prénom du participant s'il est cité, sinon Participants\", \"quoi\": \"action concrète, avec l'échéance si elle est dite\"}]}";
 
     // The rows summarised in one request, or in parts merged at the end when they do not fit.
     public static async Task<string> Summarize(IReadOnlyList<string> rows, Action<string> progress, Ask ask, Pause pause)
