@@ -44,6 +44,8 @@ static class Fx
         return path;
     }
 
+    public static string TempDir() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+
     public static RelayClient Relay(FakeHttp http, Func<bool, Task<string>>? token = null) =>
         new(http.Client(), Device, token ?? (_ => Task.FromResult("tok")));
 
