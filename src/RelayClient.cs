@@ -133,7 +133,7 @@ public sealed class RelayClient
         bool json = false, string? effort = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, Endpoint);
-        request.Headers.Add("apikey", "<supabase-publishable-key>");
+        request.Headers.Add("apikey", Backend.PublishableKey);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tok);
 
         // json is sent only when true; false becomes null, so the body carries no json flag.
@@ -149,7 +149,7 @@ public sealed class RelayClient
         string language, string vocabulary, bool timestamps = false, string? boundary = null)
     {
         var request = new HttpRequestMessage(HttpMethod.Post, Endpoint);
-        request.Headers.Add("apikey", "<supabase-publishable-key>");
+        request.Headers.Add("apikey", Backend.PublishableKey);
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tok);
 
         // A fixed boundary can be passed to get a reproducible body; otherwise a fresh GUID keeps

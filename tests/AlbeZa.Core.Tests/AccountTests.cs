@@ -118,7 +118,6 @@ public class AccountTests
     {
         account.Start(timers: false);
         Assert.Equal(new AccountState.SignedOut(), account.State);
-        Assert.Null(((AccountState.SignedOut)account.State).Notice);
         Assert.Empty(http.Seen);
     }
 

@@ -33,6 +33,8 @@ public class RelayTests
         await relay.Text("consigne", "é");
         Assert.Equal($$"""{"app":"albeza","device_hash":"{{Fx.Device.Hash}}","system":"consigne","texte":"é","modele":"fort","json":true,"effort":"low"}""", http.Seen[0].Body);
         Assert.EndsWith("\"modele\":\"rapide\"}", http.Seen[1].Body);
+        Assert.Equal([Backend.PublishableKey], relay.TextRequest("tok", "s", "t", "rapide").Headers.GetValues("apikey"));
+        Assert.Equal([Backend.PublishableKey], relay.AudioRequest("tok", [], "a.wav", 1, "", "").Headers.GetValues("apikey"));
     }
 
     [Fact]
