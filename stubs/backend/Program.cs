@@ -106,7 +106,7 @@ app.MapPost("/rest/v1/rpc/poser_stats_jour", (HttpRequest r, JsonObject body) =>
 {
     if (Live(r) is not { } s) return Results.Unauthorized();
     var day = (string?)body["p_jour"];
-    if (!DateTime.TryParseExact(day, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out _))
+    if (day is null || !Stats.IsKey(day))
         return Results.Json(new { ok = false, raison = "jour" });
     int? Count(string k, int max) => body[k] is JsonValue v && v.TryGetValue<int>(out var n) && n >= 0 && n <= max ? n : null;
     if (Count("p_mots", 200_000) is not { } words || Count("p_dictees", 20_000) is not { } count || Count("p_secondes", 86_400) is not { } seconds)
@@ -117,7 +117,7 @@ app.MapPost("/rest/v1/rpc/poser_stats_jour", (HttpRequest r, JsonObject body) =>
         return Results.Json(new { ok = false, raison = "heures" });
     var device = (string?)body["p_device_hash"] ?? "";
     lock (gate)
-        days[(s.Account.Id, (string?)body["p_app"] ?? "", device, day!)] = new JsonObject
+        days[(s.Account.Id, (string?)body["p_app"] ?? "", device, day)] = new JsonObject
         {
             ["jour"] = day, ["device_hash"] = device, ["mots"] = words, ["dictees"] = count,
             ["secondes"] = seconds, ["heures"] = hours.DeepClone(),

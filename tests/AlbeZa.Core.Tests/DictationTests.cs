@@ -128,36 +128,37 @@ public class DictationTests
         public float[] Pcm16k(int from, int to) => all[from..to];
     }
 
+    /// <summary>6 s of speech, a 0.5 s pause, then 4 s more.</summary>
+    static readonly float[] Speech = [.. Fx.Tone(6), .. new float[8000], .. Fx.Tone(4)];
+
     [Fact]
     public async Task Streamer_sends_parts_at_pauses_and_joins_the_texts_in_order()
     {
-        var speech = Fx.Tone(6).Concat(new float[8000]).Concat(Fx.Tone(4)).ToArray();
         var streamer = new Streamer(async part =>
         {
             if (part.Length < 5 * Streamer.Rate) return "deux";
             await Task.Delay(100);
             return "un";
         });
-        var mic = new Mic(speech) { Count16k = 6 * Streamer.Rate };
+        var mic = new Mic(Speech) { Count16k = 6 * Streamer.Rate };
         streamer.Start(mic, whisperMode: false);
         streamer.Tick();
         Assert.Equal(0, streamer.Parts);
-        mic.Count16k = speech.Length;
+        mic.Count16k = Speech.Length;
         streamer.Tick();
         Assert.Equal(1, streamer.Parts);
-        Assert.Equal("un deux", await streamer.Finish(speech));
+        Assert.Equal("un deux", await streamer.Finish(Speech));
     }
 
     [Fact]
     public async Task Streamer_gives_null_for_a_short_dictation_whisper_mode_or_after_Cancel()
     {
-        var speech = Fx.Tone(6).Concat(new float[8000]).Concat(Fx.Tone(4)).ToArray();
         var streamer = new Streamer(_ => Task.FromResult("texte"));
-        var mic = new Mic(speech) { Count16k = 3 * Streamer.Rate };
+        var mic = new Mic(Speech) { Count16k = 3 * Streamer.Rate };
         streamer.Start(mic, whisperMode: false);
         streamer.Tick();
-        Assert.Null(await streamer.Finish(speech[..mic.Count16k]));
-        mic.Count16k = speech.Length;
+        Assert.Null(await streamer.Finish(Speech[..mic.Count16k]));
+        mic.Count16k = Speech.Length;
         streamer.Start(mic, whisperMode: true);
         streamer.Tick();
         Assert.Equal(0, streamer.Parts);
@@ -165,7 +166,7 @@ public class DictationTests
         streamer.Tick();
         streamer.Cancel();
         Assert.Equal(0, streamer.Parts);
-        Assert.Null(await streamer.Finish(speech));
+        Assert.Null(await streamer.Finish(Speech));
     }
 
     [Fact]
