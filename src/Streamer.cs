@@ -48,8 +48,8 @@ public sealed class Streamer
             // cut only moves forward by the length that was actually sent, so Finish picks up
             // exactly where the last part ended.
             cut += n;
+            Launch(part);
         }
-        Launch(part);
     }
 
     /// <summary>Retranscrit le dernier bout non encore envoyé et recolle tous les textes dans l'ordre.</summary>
@@ -85,8 +85,8 @@ public sealed class Streamer
     }
 
     /// <summary>
-    /// A part that finishes starting after Cancel or Finish has cleared source is thrown away, so
-    /// it never leaks into the next dictation.
+    /// Runs inside Tick's lock, in the same step that moves cut, so Finish never starts its tail
+    /// past a part it does not hold, and a Cancel never lets the part into the next dictation.
     /// </summary>
     private void Launch(float[] samples) { var part = Part(samples); lock (gate) { if (source is not null) parts.Add(part); } }
 

@@ -150,6 +150,43 @@ public class DictationTests
         Assert.Equal("un deux", await streamer.Finish(Speech));
     }
 
+    /// <summary>Calls Then once, on the given thread, as that thread queues a task.</summary>
+    sealed class TaskQueued : System.Diagnostics.Tracing.EventListener
+    {
+        public Action? Then;
+        public int Thread;
+
+        protected override void OnEventSourceCreated(System.Diagnostics.Tracing.EventSource source)
+        {
+            if (source.Name == "System.Threading.Tasks.TplEventSource")
+                EnableEvents(source, System.Diagnostics.Tracing.EventLevel.Informational, (System.Diagnostics.Tracing.EventKeywords)3);
+        }
+
+        protected override void OnEventWritten(System.Diagnostics.Tracing.EventWrittenEventArgs e)
+        {
+            if (e.EventName == "TaskScheduled" && Environment.CurrentManagedThreadId == Thread && Interlocked.Exchange(ref Then, null) is { } then) then();
+        }
+    }
+
+    [Fact]
+    public async Task Streamer_Finish_keeps_the_part_that_Tick_is_launching()
+    {
+        float[] recording = [.. Fx.Tone(6), .. new float[8000], .. Speech];
+        var streamer = new Streamer(part => Task.FromResult((part.Length / Streamer.Rate).ToString()));
+        var mic = new Mic(recording) { Count16k = 7 * Streamer.Rate };
+        streamer.Start(mic, whisperMode: false);
+        streamer.Tick();
+        mic.Count16k = recording.Length;
+        Task<string?>? finished = null;
+        var finish = new Thread(() => finished = streamer.Finish(recording));
+        using var queued = new TaskQueued { Thread = Environment.CurrentManagedThreadId };
+        // Finish comes from another thread while Tick is sending its second part.
+        queued.Then = () => { finish.Start(); finish.Join(300); };
+        streamer.Tick();
+        finish.Join();
+        Assert.Equal("6 6 4", await finished!);
+    }
+
     [Fact]
     public async Task Streamer_gives_null_for_a_short_dictation_whisper_mode_or_after_Cancel()
     {
