@@ -70,13 +70,9 @@ public static class MeetingProcessor
         var mine = Enumerable.Range(0, lines.Count).Where(i => lines[i].Who == "Toi").ToList();
 
         // Single words for short lines, otherwise pairs of adjacent words.
-        HashSet<string> Keys(string text)
-        {
-            var w = Transcriber.Normalize(text).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            // A line with fewer than 3 words has no pairs worth matching, so its single words are
-            // compared instead. Pairs keep longer lines from matching on common words alone.
-            return w.Length < 3 ? w.ToHashSet() : Enumerable.Range(0, w.Length - 1).Select(i => w[i] + " " + w[i + 1]).ToHashSet();
-        }
+        string[] Words(string text) => Transcriber.Normalize(text).Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        HashSet<string> Keys(string[] w, bool pairs) =>
+            pairs ? Enumerable.Range(0, Math.Max(0, w.Length - 1)).Select(i => w[i] + " " + w[i + 1]).ToHashSet() : w.ToHashSet();
 
         var drop = new HashSet<int>();
         for (var n = 0; n < mine.Count; n++)
@@ -90,9 +86,13 @@ public static class MeetingProcessor
             // timing offset between the two tracks still matches.
             var heard = string.Join(" ", lines.Where(l => l.Who != "Toi" && l.T > start - 5 && l.T < end + 5).Select(l => l.Text));
             if (heard.Length == 0) continue;
-            var k = Keys(lines[i].Text);
+            var w = Words(lines[i].Text);
+            // A line with fewer than 3 words has no pairs worth matching, so its single words are
+            // compared with the single words heard instead. Pairs keep longer lines from matching
+            // on common words alone.
+            var k = Keys(w, w.Length >= 3);
             if (k.Count == 0) continue;
-            var h = Keys(heard);
+            var h = Keys(Words(heard), w.Length >= 3);
             // A line is dropped as echo when more than half of its keys appear in what was heard.
             // For example, 3 of 5 word pairs found gives 0.6, so the line is dropped.
             if ((double)k.Count(h.Contains) / k.Count > 0.5) drop.Add(i);

@@ -107,8 +107,10 @@ public class MeetingTests
             new() { T = 12, Who = "Toi", Text = "On se retrouve demain, à dix heures." },
             new() { T = 10, Who = "Participants", Text = "on se retrouve demain à dix heures" },
             new() { T = 14, Who = "Toi", Text = "oui" },
+            new() { T = 40, Who = "Participants", Text = "rendez-vous à dix heures" },
+            new() { T = 41, Who = "Toi", Text = "Dix heures !" },
         ]);
-        Assert.Equal([10.0, 14, 100], lines.Select(l => l.T));
+        Assert.Equal([10.0, 14, 40, 100], lines.Select(l => l.T));
     }
 
     [Fact]
