@@ -90,9 +90,10 @@ public static class MeetingProcessor
             // A line with fewer than 3 words has no pairs worth matching, so its single words are
             // compared with the single words heard instead. Pairs keep longer lines from matching
             // on common words alone.
-            var k = Keys(w, w.Length >= 3);
+            var pairs = w.Length >= 3;
+            var k = Keys(w, pairs);
             if (k.Count == 0) continue;
-            var h = Keys(Words(heard), w.Length >= 3);
+            var h = Keys(Words(heard), pairs);
             // A line is dropped as echo when more than half of its keys appear in what was heard.
             // For example, 3 of 5 word pairs found gives 0.6, so the line is dropped.
             if ((double)k.Count(h.Contains) / k.Count > 0.5) drop.Add(i);
