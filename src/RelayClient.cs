@@ -15,16 +15,16 @@ public sealed class RelayClient
     {
         // token(false) is awaited before the wake-up request so that a sign-in happens while the
         // relay starts, not on the first real call.
-        fs = http; ft = device; fu = token;
+        this.http = http; this.device = device; this.token = token;
         Endpoint = new Uri(Backend.BaseUrl, Path);
         warmedAt = DateTime.MinValue;
     }
 
     public Uri Endpoint { get; init; }
     public Action? OnRefused { get; init; }
-    private readonly HttpClient fs;
-    private readonly IDeviceInfo ft;
-    private readonly Func<bool, Task<string>> fu;
+    private readonly HttpClient http;
+    private readonly IDeviceInfo device;
+    private readonly Func<bool, Task<string>> token;
     public const string Path = "functions/v1/mochi-ia";
     private DateTime warmedAt;
 
@@ -44,10 +44,10 @@ public sealed class RelayClient
             {
                 // Failures of the token call or the OPTIONS request are swallowed: a wake-up is
                 // only an optimisation and never reaches the caller.
-                await fu(false);
+                await token(false);
                 using var request = new HttpRequestMessage(HttpMethod.Options, Endpoint);
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-                using var _ = await fs.SendAsync(request, cts.Token);
+                using var _ = await http.SendAsync(request, cts.Token);
             }
             catch (Exception)
             {
@@ -60,7 +60,7 @@ public sealed class RelayClient
         bool json = false, string? effort = null, TimeSpan? timeout = null)
     {
         var t = timeout ?? TimeSpan.FromSeconds(12);
-        return Send(t, token => TextRequest(token, system, text, model, json, effort));
+        return Send(t, tok => TextRequest(tok, system, text, model, json, effort));
     }
 
     /// transcription
@@ -71,7 +71,7 @@ public sealed class RelayClient
         // and 0.2 s as 1.
         var seconds = Math.Max(1, (int)Math.Ceiling(durationSeconds));
         var t = timeout ?? TimeSpan.FromSeconds(30);
-        return Send(t, token => AudioRequest(token, wav, "albeza.wav", seconds, language,
+        return Send(t, tok => AudioRequest(tok, wav, "albeza.wav", seconds, language,
             vocabulary));
     }
 
@@ -87,7 +87,7 @@ public sealed class RelayClient
         List<Segment>? segments = null;
         // The raw body callback runs only on success, so segments stays null after any failure
         // path that throws.
-        var text = await Send(t, token => AudioRequest(token, wav, "albeza.wav", seconds,
+        var text = await Send(t, tok => AudioRequest(tok, wav, "albeza.wav", seconds,
             language, vocabulary, timestamps: true), body => segments = ParseSegments(body));
         // With no usable segment list, the whole text becomes one segment spanning 0 to the given
         // duration.
@@ -137,7 +137,7 @@ public sealed class RelayClient
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tok);
 
         // json is sent only when true; false becomes null, so the body carries no json flag.
-        var body = new TextBody("albeza", ft.Hash, system, text, model, json ? true : null,
+        var body = new TextBody("albeza", device.Hash, system, text, model, json ? true : null,
             effort);
         request.Content = new StringContent(
             JsonSerializer.Serialize(body, Backend.Json), System.Text.Encoding.UTF8);
@@ -161,7 +161,7 @@ public sealed class RelayClient
             Line($"--{boundary}\r\nContent-Disposition: form-data; name=\"{name}\"\r\n\r\n{value}\r\n");
 
         Field("app", "albeza");
-        Field("device_hash", ft.Hash);
+        Field("device_hash", device.Hash);
         // Invariant culture keeps the seconds free of locale-specific digit grouping.
         Field("secondes", seconds.ToString(System.Globalization.CultureInfo.InvariantCulture));
         if (!string.IsNullOrEmpty(language))
@@ -204,7 +204,7 @@ public sealed class RelayClient
         {
             // A null token means no sign-in is possible at all, reported as NotConnected without
             // sending anything.
-            var tok = await fu(attempt == 1)
+            var tok = await token(attempt == 1)
                 ?? throw new RelayException(RelayFailure.NotConnected, null, 0);
             using var request = build(tok);
             int status;
@@ -212,7 +212,7 @@ public sealed class RelayClient
             try
             {
                 using var cts = new CancellationTokenSource(timeout);
-                using var response = await fs.SendAsync(request, cts.Token);
+                using var response = await http.SendAsync(request, cts.Token);
                 status = (int)response.StatusCode;
                 body = await response.Content.ReadAsStringAsync(cts.Token);
             }
