@@ -36,7 +36,7 @@ public static class Diagnostics {
         o.WriteLine("  corps : " + Show(await txt.Content!.ReadAsStringAsync()));
         // 16000 zero samples make one second of silence at the 16 kHz rate that SelfTest also
         // assumes.
-        var aud = relay.AudioRequest("jeton-invalide-pour-test", Wav.Encode(new float[16000]), "albeza.wav", 1, "fr", "Mochi", false);
+        var aud = relay.AudioRequest("jeton-invalide-pour-test", Wav.Encode(new float[Wav.SampleRate]), "albeza.wav", 1, "fr", "Mochi", false);
         // Only the Content-Disposition lines of the multipart body are kept, which lists the form
         // fields without dumping the audio bytes.
         var parts = Encoding.UTF8.GetString(await aud.Content!.ReadAsByteArrayAsync()).Split("\r\n")
@@ -90,7 +90,7 @@ public static class Diagnostics {
             o.WriteLine("ÉCHEC : fichier illisible (" + e.Message + ")"); return false;
         }
         // Duration assumes 16000 samples per second; for example 24000 samples print as 1.50 s.
-        o.WriteLine($"AUDIO : {audio.Length / 16000.0:0.00} s · niveau max {Wav.PeakLevel(audio):0.00}");
+        o.WriteLine($"AUDIO : {audio.Length / (double)Wav.SampleRate:0.00} s · niveau max {Wav.PeakLevel(audio):0.00}");
         var sw = Stopwatch.StartNew();
         // The pipeline runs transcription then cleanup, so the test measures both.
         DictationResult r = await pipeline.Run(audio, kind, target);

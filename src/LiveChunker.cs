@@ -13,7 +13,7 @@ public sealed class LiveChunker
     /// <summary>
     /// Assumes 16 kHz audio: 480 000 samples give 30 s.
     /// </summary>
-    public sealed record Cut(float[] Samples, double Start, float Peak, bool Silent, string Reason) { public double Seconds => Samples.Length / 16_000d; }
+    public sealed record Cut(float[] Samples, double Start, float Peak, bool Silent, string Reason) { public double Seconds => Samples.Length / (double)Wav.SampleRate; }
     private readonly float silenceLevel; // Niveau sous lequel une tranche est notée silencieuse
     private const int Block = 1600; // 100 ms à 16 kHz, lus d'un seul tenant par Wav.Level
     private const double MinSeconds = 20, MaxSeconds = 30;
@@ -32,7 +32,7 @@ public sealed class LiveChunker
         var cut = new List<Cut>();
         // A time over 1 s off the expected next time, earlier or later, counts as a gap. For
         // example, a start of 10 s plus 32 000 samples expects 12 s.
-        if (startTime is { } t0 && Math.Abs(time - (t0 + samples.Count / 16_000d)) > 1)
+        if (startTime is { } t0 && Math.Abs(time - (t0 + samples.Count / (double)Wav.SampleRate)) > 1)
         {
             var g = CloseGap();
             if (g != null) cut.Add(g);
@@ -48,7 +48,7 @@ public sealed class LiveChunker
             scanned += Block;
             peak = Math.Max(peak, level);
             quiet = level < PauseLevel ? quiet + 1 : 0;
-            var len = scanned / 16_000d;
+            var len = scanned / (double)Wav.SampleRate;
             // After 300 blocks (30 s) the slice is always cut. From 20 s on, it is also cut after
             // 3 quiet blocks in a row.
             if (len >= MaxSeconds) cut.Add(Take("30 s"));
@@ -71,7 +71,7 @@ public sealed class LiveChunker
     private Cut? CloseGap()
     {
         // A slice under 2 s (32 000 samples) is dropped and not returned.
-        if (samples.Count / 16_000d < 2) { Reset(); return null; }
+        if (samples.Count / (double)Wav.SampleRate < 2) { Reset(); return null; }
         // The partial last block is measured too, so Peak covers every returned sample.
         if (samples.Count > scanned) peak = Math.Max(peak, Wav.Level(System.Runtime.InteropServices.CollectionsMarshal.AsSpan(samples).Slice(scanned)));
         scanned = samples.Count;
@@ -83,7 +83,7 @@ public sealed class LiveChunker
         samples.RemoveRange(0, scanned);
         var cut = new Cut(taken, startTime.GetValueOrDefault(), peak, peak < silenceLevel, reason);
         // The next slice starts where this one ends: taking 30 s from a start of 12 s gives 42 s.
-        startTime = startTime.GetValueOrDefault() + scanned / 16_000d;
+        startTime = startTime.GetValueOrDefault() + scanned / (double)Wav.SampleRate;
         scanned = quiet = 0;
         peak = 0;
         return cut;

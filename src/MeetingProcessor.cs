@@ -213,7 +213,7 @@ public static class MeetingProcessor
         catch (Exception e) when (e is IOException or InvalidDataException or UnauthorizedAccessException) { return all; }
         // Samples are taken as one channel at 16000 per second. The same rate converts seconds to
         // sample indexes below.
-        var total = samples.Length / 16000d;
+        var total = samples.Length / (double)Wav.SampleRate;
         var gaps = live == null ? null : LiveReuse.Plan(0, total, live.Covered);
         var pieces = gaps == null
             ? Pieces(total).Select(p => p).ToList()
@@ -223,7 +223,7 @@ public static class MeetingProcessor
         if (gaps != null) all.AddRange(live.Lines);
         foreach (var (start, seconds) in pieces)
         {
-            var slice = samples.AsSpan((int)(start * 16000), (int)(seconds * 16000)).ToArray();
+            var slice = samples.AsSpan((int)(start * Wav.SampleRate), (int)(seconds * Wav.SampleRate)).ToArray();
             // Silent or very quiet pieces are skipped, which also saves a request.
             if (Wav.IsDigitalSilence(slice) || Wav.PeakLevel(slice) < 0.02f) continue;
             try

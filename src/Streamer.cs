@@ -9,7 +9,7 @@ using System.Linq;
 public sealed class Streamer
 {
     private readonly Func<float[], Task<string>> transcribe;
-    public const int Rate = 16000;
+    public const int Rate = Wav.SampleRate;
     private readonly object gate = new();
     private IPcmSource? source;          // null quand inactif
     private int cut;                     // limite traitée et incluse dans le texte, en échantillons 16 kHz
