@@ -5,7 +5,7 @@ public sealed record HotkeyDef(int Vk, string Label, bool IsModifier, string? Wa
     /// <summary>
     /// 91 to 92 are the Win keys and 164 to 165 are left and right Alt.
     /// </summary>
-    public bool NeedsMask => Vk is >= 91 and <= 92 or >= 164 and <= 165;  // touches Win et Alt
+    public bool NeedsMask => Vk is >= Hotkeys.VkLWin and <= Hotkeys.VkRWin or >= Hotkeys.VkLMenu and <= Hotkeys.VkRMenu;  // touches Win et Alt
 }
 
 public static class Hotkeys {

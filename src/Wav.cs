@@ -225,7 +225,7 @@ public sealed class DictationPipeline
         double seconds = samples16k.Length / (double)Wav.SampleRate;
         // Clips under 0.35 s (5600 samples) are treated as accidental presses and end silently,
         // with no error.
-        if (seconds < 0.35) return new(null, null, null, Cancelled: true);
+        if (seconds < Hotkeys.MinSeconds) return new(null, null, null, Cancelled: true);
         // Exact zeros are checked before the volume test so a muted microphone gets its own
         // message rather than "nothing heard".
         if (Wav.IsDigitalSilence(samples16k))
