@@ -216,7 +216,7 @@ public static class MeetingProcessor
         var total = samples.Length / (double)Wav.SampleRate;
         var gaps = live == null ? null : LiveReuse.Plan(0, total, live.Covered);
         var pieces = gaps == null
-            ? Pieces(total).Select(p => p).ToList()
+            ? Pieces(total)
             : gaps.SelectMany(g => Pieces(g.Seconds).Select(p => (g.Start + p.Start, p.Seconds))).ToList();
         // Live lines are added only when a plan exists. When Plan gives null, the whole track is
         // read again, and adding them too would duplicate every stretch.
