@@ -716,12 +716,12 @@ public sealed class Account
                 case Outcome.Answer { A.raison: "cle_inconnue" }:
                     result = (Activation.UnknownKey, null);
                     break;
-                case Outcome.Answer { A.raison: "cle_autre_app" } a4:
+                case Outcome.Answer { A.raison: "cle_autre_app" } otherApp:
                     // A valid key for another app: app_de_la_cle names it.
-                    result = (Activation.OtherApp, a4.A.app_de_la_cle);
+                    result = (Activation.OtherApp, otherApp.A.app_de_la_cle);
                     break;
-                case Outcome.Answer { A.raison: "trop_de_macs" } a2:
-                    result = (Activation.Full, (a2.A.max_macs ?? 1).ToString());
+                case Outcome.Answer { A.raison: "trop_de_macs" } full:
+                    result = (Activation.Full, (full.A.max_macs ?? 1).ToString());
                     break;
                 case Outcome.Answer { A.raison: "licence_inactive" or "beta_terminee" }:
                     // A known key whose licence is not active (cancelled,

@@ -27,7 +27,7 @@ public static class ScreenNames
     public static List<string> Names(string text, IEnumerable<string> known)
     {
         // Known words are compared in lower case, so any casing in the list excludes the name.
-        var known_ = known.Select(k => k.ToLowerInvariant()).ToHashSet();
+        var knownLower = known.Select(k => k.ToLowerInvariant()).ToHashSet();
         var count = new Dictionary<string, int>();
         var order = new List<string>();
         foreach (var line in text.Split('\n'))
@@ -71,7 +71,7 @@ public static class ScreenNames
                 bool cap = char.IsUpper(w[0]) && upper == 1
                     && (!firstWord || shortLine || w0.EndsWith(':'));
                 if (!(camel || mixed || all || cap) || Stop.Contains(w.ToLowerInvariant())
-                    || known_.Contains(w.ToLowerInvariant()))
+                    || knownLower.Contains(w.ToLowerInvariant()))
                 {
                     continue;
                 }
