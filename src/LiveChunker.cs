@@ -29,13 +29,13 @@ public sealed class LiveChunker
     /// <summary>Ajoute les échantillons x qui commencent à time (secondes) et renvoie les tranches closes, les plus anciennes d'abord.</summary>
     public List<Cut> Append(float[] x, double time)
     {
-        var cut = new List<Cut>();
+        var cuts = new List<Cut>();
         // A time over 1 s off the expected next time, earlier or later, counts as a gap. For
         // example, a start of 10 s plus 32 000 samples expects 12 s.
         if (startTime is { } t0 && Math.Abs(time - (t0 + samples.Count / (double)Wav.SampleRate)) > 1)
         {
             var g = CloseGap();
-            if (g != null) cut.Add(g);
+            if (g != null) cuts.Add(g);
             // This replaces the start that Take advanced, because the new samples begin at time.
             startTime = time;
         }
@@ -51,10 +51,10 @@ public sealed class LiveChunker
             var len = scanned / (double)Wav.SampleRate;
             // After 300 blocks (30 s) the slice is always cut. From 20 s on, it is also cut after
             // 3 quiet blocks in a row.
-            if (len >= MaxSeconds) cut.Add(Take("30 s"));
-            else if (len >= MinSeconds && quiet >= PauseBlocks) cut.Add(Take("pause"));
+            if (len >= MaxSeconds) cuts.Add(Take("30 s"));
+            else if (len >= MinSeconds && quiet >= PauseBlocks) cuts.Add(Take("pause"));
         }
-        return cut;
+        return cuts;
     }
 
     /// <summary>Abandonne la tranche en cours. À appeler au début d'une nouvelle dictée.</summary>
